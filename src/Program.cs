@@ -257,6 +257,10 @@ The name and trademarks of copyright holders may NOT be used in advertising or p
                 XmlSchemaValidationFlags.ProcessSchemaLocation |
                 XmlSchemaValidationFlags.ReportValidationWarnings;
 
+            // The settings have no resolver of their own, and without one xsi:schemaLocation is
+            // skipped. A relative location resolves against the working directory.
+            settings.XmlResolver = new XmlUrlResolver();
+
             // Every schema is loaded while the settings are built. Any schema failure escapes to
             // the outer handler and exits with code 2.
             AddSchemas(settings.Schemas , args);
