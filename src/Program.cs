@@ -171,9 +171,10 @@ The name and trademarks of copyright holders may NOT be used in advertising or p
                 // through Usage. "-" is printed as-is in the messages.
                 string inputPath = GetInputPath(args);
 
-                // C# evaluates arguments left to right. A missing message file is therefore
-                // reported before any extra schema is read.
-                using (XmlReader xmlReader = XmlReader.Create(GetInputStream(inputPath), GetXmlReaderSettings(args)))
+                // The message is opened first, so a missing message file is reported before any
+                // extra schema is read. Its own using closes it even when a schema fails to load.
+                using (TextReader inputReader = GetInputStream(inputPath))
+                using (XmlReader xmlReader = XmlReader.Create(inputReader, GetXmlReaderSettings(args)))
                 {
                     // Reading to the end drives schema validation. No validation handler is
                     // attached to the settings, so the first validation error throws here and ends
